@@ -155,6 +155,17 @@ namespace DocuSign.CalbeRo
             MinimizeToTray();
         }
 
+        void InitializePrinter()
+        {
+            cdi = new CDIntfExClass();
+            cdi.EnabledPre += new CDIntfEx.EnabledPreEventHandler(cdi_EnabledPre);
+            cdi.StartDocPost += new CDIntfEx.StartDocPostEventHandler(cdi_StartDocPost);
+            cdi.EndDocPost += new CDIntfEx.EndDocPostEventHandler(cdi_EndDocPost);
+            cdi.DriverInit(RegistrySettings.PrinterName);
+            // The driver writes its first document into this file; cdi_StartDocPost sets the next one.
+            cdi.DefaultFileName = Path.GetTempFileName();
+        }
+
         private void MinimizeToTray()
         {
             notifyIcon1.Visible = true;
