@@ -6,7 +6,7 @@
 
 static struct { intptr_t window; int index; int32_t value; } longs[MAX_LONGS];
 static int long_count;
-static intptr_t foreground;
+static intptr_t foreground, last_styled;
 static pthread_mutex_t lock = PTHREAD_MUTEX_INITIALIZER;
 
 static int find_long(intptr_t window, int index)
@@ -31,6 +31,7 @@ int32_t SetWindowLong(intptr_t window, int index, int32_t value)
 {
     int32_t previous = 0;
     pthread_mutex_lock(&lock);
+    last_styled = window;
     int i = find_long(window, index);
     if (i < 0 && long_count < MAX_LONGS)
     {
@@ -48,18 +49,22 @@ int32_t SetWindowLong(intptr_t window, int index, int32_t value)
     return previous;
 }
 
+/* A null window (a process with no window of its own) changes nothing, as on Windows. */
 int SetForegroundWindow(intptr_t window)
 {
     pthread_mutex_lock(&lock);
-    foreground = window;
+    if (window != 0)
+        foreground = window;
     pthread_mutex_unlock(&lock);
     return window != 0;
 }
 
+/* The window last brought to the front; until one is, the program's own window (the last one whose style it
+   set), since no other program's window is in front here and Mono can only use its own windows as owners. */
 intptr_t GetForegroundWindow(void)
 {
     pthread_mutex_lock(&lock);
-    intptr_t window = foreground;
+    intptr_t window = foreground ? foreground : last_styled;
     pthread_mutex_unlock(&lock);
     return window;
 }
