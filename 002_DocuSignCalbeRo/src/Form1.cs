@@ -837,6 +837,9 @@ namespace DocuSign.CalbeRo
                 {
                     components.Dispose();
                 }
+                // Mono's NotifyIcon does not join the container it is given; left to its finalizer, it
+                // hangs or crashes the process at exit.
+                notifyIcon1.Dispose();
             }
             base.Dispose(disposing);
 

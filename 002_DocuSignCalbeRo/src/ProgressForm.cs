@@ -81,7 +81,7 @@ namespace DocuSign.CalbeRo
             // 
             this.AutoScaleDimensions = new System.Drawing.SizeF(6F, 13F);
             this.AutoScaleMode = System.Windows.Forms.AutoScaleMode.Font;
-            this.ClientSize = new System.Drawing.Size(292, 88);
+            this.ClientSize = new System.Drawing.Size(292, 100);
             this.ControlBox = false;
             this.Controls.Add(this.btnCancel);
             this.Controls.Add(this.progressBar1);
