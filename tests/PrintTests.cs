@@ -23,16 +23,6 @@ namespace Tests
             this.standIns = standIns;
         }
 
-        /// <summary>A Form1 in mode local whose client is not yet known, printing to the web.</summary>
-        private static RunningForm NewClient()
-        {
-            RunningForm app = new RunningForm("local");
-            RegistrySettings.Instance.DesktopClientId = "";
-            RegistrySettings.Instance.DefaultPrintDestination = PrintDestination.Web;
-            typeof(Form1).GetField("isClientRegistered", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false);
-            return app;
-        }
-
         private static string Document(int size)
         {
             string file = Path.GetTempFileName();
@@ -57,7 +47,7 @@ namespace Tests
         [Fact]
         public void PrintedDocumentIsUploadedInChunksThenTheEnvelopeOpens()
         {
-            using (RunningForm app = NewClient())
+            using (RunningForm app = RunningForm.NewClient())
             {
                 ProgressForm progress = app.Field<ProgressForm>("progressForm");
                 List<bool> shown = new List<bool>();
@@ -83,7 +73,7 @@ namespace Tests
         [Fact]
         public void EmptyDocumentIsReportedAndNotUploaded()
         {
-            using (RunningForm app = NewClient())
+            using (RunningForm app = RunningForm.NewClient())
             {
                 string[] before = Directory.GetDirectories(Path.Combine(standIns.ServerFolder, "documents"));
                 app.Field<CDIntfExClass>("cdi").Print("empty.pdf", Document(0));
@@ -101,7 +91,7 @@ namespace Tests
         [Fact]
         public void CancelInTheProgressWindowStopsTheUpload()
         {
-            using (RunningForm app = NewClient())
+            using (RunningForm app = RunningForm.NewClient())
             {
                 RegistrySettings.Instance.DesktopClientId = new WebService(RegistrySettings.Instance).GetClientId();
                 MethodInfo setVisible = typeof(Form1).GetMethod("setProgressFormVisible", BindingFlags.NonPublic | BindingFlags.Instance);
@@ -123,7 +113,7 @@ namespace Tests
             Companion("start");
             try
             {
-                using (RunningForm app = NewClient())
+                using (RunningForm app = RunningForm.NewClient())
                 {
                     app.Click("docuSignProfessionalToolStripMenuItem");
                     Assert.Equal(PrintDestination.ProSpooler, RegistrySettings.Instance.DefaultPrintDestination);
@@ -151,7 +141,7 @@ namespace Tests
         [Fact]
         public void OpeningTheMenuWithoutTheCompanionChoosesTheWeb()
         {
-            using (RunningForm app = NewClient())
+            using (RunningForm app = RunningForm.NewClient())
             {
                 RegistrySettings.Instance.DefaultPrintDestination = PrintDestination.ProSpooler;
                 ContextMenuStrip menu = app.Field<ContextMenuStrip>("contextMenuStrip1");
@@ -171,7 +161,7 @@ namespace Tests
             Console.SetOut(TextWriter.Synchronized(output));
             try
             {
-                using (RunningForm app = NewClient())
+                using (RunningForm app = RunningForm.NewClient())
                 {
                     string[] before = Directory.GetDirectories(Path.Combine(standIns.ServerFolder, "documents"));
                     string job = Path.Combine(Path.GetTempPath(), RegistrySettings.PrinterName, "spooled.pdf");

@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
 using DocuSign.CalbeRo;
@@ -49,7 +50,7 @@ namespace Tests
                 {
                     AboutDialog about = Application.OpenForms.OfType<AboutDialog>().Single();
                     Func<string, string> text = name => ((Control)typeof(AboutDialog).GetField(name,
-                        System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(about)).Text;
+                        BindingFlags.NonPublic | BindingFlags.Instance).GetValue(about)).Text;
                     Assert.Equal(RegistrySettings.AppName, text("labelProductName"));
                     Assert.Equal(typeof(RegistrySettings).Assembly.GetName().Version.ToString(), text("txtVersion"));
                     Assert.Equal("**** TEST ****", text("txtMode"));

@@ -20,10 +20,8 @@ namespace Tests
         [Fact]
         public void MemberConsoleRegistersTheClientThenOpensTheConsole()
         {
-            using (RunningForm app = new RunningForm("local"))
+            using (RunningForm app = RunningForm.NewClient())
             {
-                RegistrySettings.Instance.DesktopClientId = "";
-                typeof(Form1).GetField("isClientRegistered", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, false);
                 app.Click("openToolStripMenuItem");
                 string consoleUrl = "http://localhost/member/MemberConsole.aspx?d=";
                 StandIns.WaitFor(() => standIns.BrowserLogText().Contains(consoleUrl), "the member console to open");

@@ -6,6 +6,7 @@ using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
 using DocuSign.CalbeRo;
+using DocuSign.CalbeRo.Common;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -109,6 +110,16 @@ namespace Tests
             thread.IsBackground = true;
             thread.Start();
             created.WaitOne();
+        }
+
+        /// <summary>A Form1 in mode local whose client is not yet known, printing to the web.</summary>
+        public static RunningForm NewClient()
+        {
+            RunningForm app = new RunningForm("local");
+            RegistrySettings.Instance.DesktopClientId = "";
+            RegistrySettings.Instance.DefaultPrintDestination = PrintDestination.Web;
+            typeof(Form1).GetField("isClientRegistered", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false);
+            return app;
         }
 
         public T Field<T>(string name)
