@@ -48,8 +48,8 @@ def open_document(document_id):
     return folder
 
 
-def chunk_count(folder):
-    return len([n for n in os.listdir(folder) if n.startswith('chunk')])
+def chunk_names(folder):
+    return sorted(n for n in os.listdir(folder) if n.startswith('chunk'))
 
 
 def ping(root):
@@ -85,7 +85,7 @@ def add_pdf_chunk(root):
     if root.get('EncodeType') != 'BASE64':
         raise ServiceError('BadEncoding', 'Encoding %s is not supported.' % root.get('EncodeType'))
     contents = root.get('EncodedContents') or ''
-    expected = chunk_count(folder) + 1
+    expected = len(chunk_names(folder)) + 1
     if root.get('ChunkNumber') != str(expected):
         raise ServiceError('ChunkOutOfOrder', 'Chunk %s came where chunk %d was expected.' % (root.get('ChunkNumber'), expected))
     if hashlib.md5(contents.encode('ascii')).hexdigest().upper() != root.get('ChunkHash'):
@@ -98,7 +98,7 @@ def add_pdf_chunk(root):
 def close_pdf_document(root):
     document_id = root.get('DocumentId')
     folder = open_document(document_id)
-    chunks = sorted(n for n in os.listdir(folder) if n.startswith('chunk'))
+    chunks = chunk_names(folder)
     if not chunks:
         raise ServiceError('NoChunks', 'Document %s has no chunk.' % document_id)
     try:

@@ -75,7 +75,7 @@ namespace Tests
         {
             using (RunningForm app = RunningForm.NewClient())
             {
-                string[] before = Directory.GetDirectories(Path.Combine(standIns.ServerFolder, "documents"));
+                string[] before = standIns.DocumentFolders();
                 app.Field<CDIntfExClass>("cdi").Print("empty.pdf", Document(0));
                 Form box = null;
                 StandIns.WaitFor(() => (box = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.GetType().Name == "MessageBoxForm")) != null,
@@ -84,7 +84,7 @@ namespace Tests
                 box.Invoke(new Action(box.Close));
                 Assert.StartsWith("Generated file ", message);
                 Assert.EndsWith(" is empty.", message);
-                Assert.Equal(before, Directory.GetDirectories(Path.Combine(standIns.ServerFolder, "documents")));
+                Assert.Equal(before, standIns.DocumentFolders());
             }
         }
 
@@ -163,13 +163,13 @@ namespace Tests
             {
                 using (RunningForm app = RunningForm.NewClient())
                 {
-                    string[] before = Directory.GetDirectories(Path.Combine(standIns.ServerFolder, "documents"));
+                    string[] before = standIns.DocumentFolders();
                     string job = Path.Combine(Path.GetTempPath(), RegistrySettings.PrinterName, "spooled.pdf");
                     File.WriteAllBytes(job, new byte[] { 1, 2, 3 });
                     StandIns.WaitFor(() => !File.Exists(job) && output.ToString().Contains("Printer not enabled"), "the job to be dropped");
                     Assert.Contains(string.Format("UI Policy: System.Runtime.InteropServices.COMException: The printer licence for company '{0}' with code '{1}' was refused.",
                                                   Settings.Default.PrintDriver_LicenseCompany, Settings.Default.PrintDriver_LicenseCode), output.ToString());
-                    Assert.Equal(before, Directory.GetDirectories(Path.Combine(standIns.ServerFolder, "documents")));
+                    Assert.Equal(before, standIns.DocumentFolders());
                 }
             }
             finally

@@ -60,6 +60,11 @@ namespace Tests
             }
         }
 
+        public string[] DocumentFolders()
+        {
+            return Directory.GetDirectories(Path.Combine(ServerFolder, "documents"));
+        }
+
         public string[] ClosedDocuments(string extension)
         {
             return Directory.GetFiles(Path.Combine(ServerFolder, "documents"), "*." + extension);
