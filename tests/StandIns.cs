@@ -1,12 +1,15 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Net.Sockets;
 using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
 using DocuSign.CalbeRo;
 using DocuSign.CalbeRo.Common;
+using Microsoft.Win32;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -20,7 +23,7 @@ namespace Tests
 
     /// <summary>
     /// The web-service stand-in on port 80, keeping what it receives in a new folder, and the browser
-    /// stand-in on PATH, logging to a new file.
+    /// stand-in on PATH, logging to a new file. The program's settings key is put back as it was found.
     /// </summary>
     public sealed class StandIns : IDisposable
     {
@@ -29,6 +32,8 @@ namespace Tests
         public readonly string ServerFolder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
         public readonly string BrowserLog = Path.GetTempFileName();
         private readonly Process server;
+        private readonly string settingsKey = @"Software\" + RegistrySettings.AppName;
+        private readonly Dictionary<string, object> storedSettings;
 
         public StandIns()
         {
@@ -38,6 +43,10 @@ namespace Tests
                 folder = Path.GetDirectoryName(folder.TrimEnd('/'));
             }
             StubsFolder = Path.Combine(folder, "stubs");
+            using (RegistryKey key = Registry.CurrentUser.OpenSubKey(settingsKey))
+            {
+                storedSettings = key == null ? null : key.GetValueNames().ToDictionary(name => name, name => key.GetValue(name));
+            }
             Environment.SetEnvironmentVariable("PATH", StubsFolder + ":" + Environment.GetEnvironmentVariable("PATH"));
             Environment.SetEnvironmentVariable("IEXPLORE_LOG", BrowserLog);
             server = Process.Start(new ProcessStartInfo("python3",
@@ -78,6 +87,17 @@ namespace Tests
         public void Dispose()
         {
             server.Kill();
+            Registry.CurrentUser.DeleteSubKeyTree(settingsKey, false);
+            if (storedSettings != null)
+            {
+                using (RegistryKey key = Registry.CurrentUser.CreateSubKey(settingsKey))
+                {
+                    foreach (KeyValuePair<string, object> setting in storedSettings)
+                    {
+                        key.SetValue(setting.Key, setting.Value);
+                    }
+                }
+            }
         }
 
         public static void WaitFor(Func<bool> condition, string what, int seconds = 30)
