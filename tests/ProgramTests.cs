@@ -97,7 +97,7 @@ namespace Tests
             RegistrySettings settings = RegistrySettings.CreateInstance(new[] { "local" });
             foreach (string stored in new[] { null, "Ask" })
             {
-                using (RegistryKey key = Registry.CurrentUser.CreateSubKey("Software").CreateSubKey(RegistrySettings.AppName))
+                using (RegistryKey key = Registry.CurrentUser.CreateSubKey(StandIns.SettingsKey))
                 {
                     key.DeleteValue("Default Print Destination", false);
                     if (stored != null)

@@ -32,7 +32,7 @@ namespace Tests
         public readonly string ServerFolder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
         public readonly string BrowserLog = Path.GetTempFileName();
         private readonly Process server;
-        private readonly string settingsKey = @"Software\" + RegistrySettings.AppName;
+        public static readonly string SettingsKey = @"Software\" + RegistrySettings.AppName;
         private readonly Dictionary<string, object> storedSettings;
 
         public StandIns()
@@ -43,7 +43,7 @@ namespace Tests
                 folder = Path.GetDirectoryName(folder.TrimEnd('/'));
             }
             StubsFolder = Path.Combine(folder, "stubs");
-            using (RegistryKey key = Registry.CurrentUser.OpenSubKey(settingsKey))
+            using (RegistryKey key = Registry.CurrentUser.OpenSubKey(SettingsKey))
             {
                 storedSettings = key == null ? null : key.GetValueNames().ToDictionary(name => name, name => key.GetValue(name));
             }
@@ -87,10 +87,10 @@ namespace Tests
         public void Dispose()
         {
             server.Kill();
-            Registry.CurrentUser.DeleteSubKeyTree(settingsKey, false);
+            Registry.CurrentUser.DeleteSubKeyTree(SettingsKey, false);
             if (storedSettings != null)
             {
-                using (RegistryKey key = Registry.CurrentUser.CreateSubKey(settingsKey))
+                using (RegistryKey key = Registry.CurrentUser.CreateSubKey(SettingsKey))
                 {
                     foreach (KeyValuePair<string, object> setting in storedSettings)
                     {
