@@ -4,7 +4,7 @@
 
 Usage: server.py FOLDER [MINIMUM_CLIENT_VERSION]
 Everything received is kept in FOLDER: clients/<id>/ (with a file 'present' once registered),
-documents/<id>/ (the document's name, owner, content type and chunks) and, once closed,
+documents/<id>/ (the document's name, owner, content type, expected chunk count and chunks) and, once closed,
 documents/<id>.<content type>, the decoded document.
 """
 import base64, hashlib, html, os, socket, sys, threading, uuid
@@ -91,6 +91,7 @@ def add_pdf_chunk(root):
     if hashlib.md5(contents.encode('ascii')).hexdigest().upper() != root.get('ChunkHash'):
         raise ServiceError('BadChunkHash', 'Chunk %d does not match its hash.' % expected)
     write(os.path.join(folder, 'contenttype'), root.get('ContentType') or 'pdf')
+    write(os.path.join(folder, 'expected'), root.get('ExpectedChunks') or '')
     write(os.path.join(folder, 'chunk%06d' % expected), contents)
     return {}
 
@@ -101,6 +102,8 @@ def close_pdf_document(root):
     chunks = chunk_names(folder)
     if not chunks:
         raise ServiceError('NoChunks', 'Document %s has no chunk.' % document_id)
+    if read(os.path.join(folder, 'expected')) != str(len(chunks)):
+        raise ServiceError('MissingChunks', 'Document %s has %d of %s chunks.' % (document_id, len(chunks), read(os.path.join(folder, 'expected'))))
     try:
         data = base64.b64decode(''.join(read(os.path.join(folder, n)) for n in chunks), validate=True)
     except ValueError:

@@ -67,6 +67,13 @@ namespace Tests
                 Assert.False(progress.Visible);
                 Assert.Equal(100, progress.Progress);
                 Assert.False(File.Exists(generated));
+
+                // A document whose base64 text fills exactly one chunk.
+                string exactSource = Document(32768 / 4 * 3);
+                PrintJobInfo exact = new PrintJobInfo(2, "exact.pdf", exactSource);
+                Assert.True(app.Form.UploadPDF(exact));
+                Assert.Single(Directory.GetFiles(ServerDocumentFolder(exact.DocumentId), "chunk*"));
+                Assert.Equal(File.ReadAllBytes(exactSource), File.ReadAllBytes(ServerDocumentFolder(exact.DocumentId) + ".pdf"));
             }
         }
 
@@ -97,13 +104,19 @@ namespace Tests
                 MethodInfo setVisible = typeof(Form1).GetMethod("setProgressFormVisible", BindingFlags.NonPublic | BindingFlags.Instance);
                 setVisible.Invoke(app.Form, new object[] { true });
                 ProgressForm progress = app.Field<ProgressForm>("progressForm");
-                app.OnUiThread(() => ((Button)typeof(ProgressForm).GetField("btnCancel", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(progress)).PerformClick());
+                Button cancel = (Button)typeof(ProgressForm).GetField("btnCancel", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(progress);
+                app.OnUiThread(cancel.PerformClick);
 
                 PrintJobInfo job = new PrintJobInfo(1, "cancelled.pdf", Document(70 * 1024));
                 Assert.False(app.Form.UploadPDF(job));
+                // A click that comes after the last chunk was sent cancels no later job.
+                app.OnUiThread(cancel.PerformClick);
                 setVisible.Invoke(app.Form, new object[] { false });
                 Assert.Empty(Directory.GetFiles(ServerDocumentFolder(job.DocumentId), "chunk*"));
                 Assert.False(File.Exists(ServerDocumentFolder(job.DocumentId) + ".pdf"));
+                app.Field<CDIntfExClass>("cdi").Print("next.doc", Document(1000));
+                StandIns.WaitFor(() => standIns.BrowserLogText().Contains("EnvelopeStart.aspx?action=Add&d=" + RegistrySettings.Instance.DesktopClientId),
+                                 "the next job's envelope page");
             }
         }
 

@@ -581,10 +581,12 @@ namespace DocuSign.CalbeRo
                                 Logger.Write("Spooling to DS Pro exe path: " + p.StartInfo.FileName + ", argument: " +
                                              printJobInfo.FileName, LogCategories.Default.ToString(), 4);
                                 p.Start();
+                                p.Dispose();
                             }
                             else
                             {
                                 RegisterClient();
+                                m_uploadCancelled = false;
                                 setProgressFormVisible(true);
                                 Logger.Write("Started uploading print job: " + printJobInfo.ToString(),
                                              LogCategories.Default.ToString(), 4);
@@ -661,10 +663,9 @@ namespace DocuSign.CalbeRo
             Console.WriteLine("base64EncodedFileAsString length: " + base64EncodedFileAsString.Length);
             setProgress(10);
 
-            // Base64 length divided by 32768, plus one. If the length is an exact multiple of the
-            // chunk size, ExpectedChunks is one more than the number of chunks actually sent.
-            // Example: 65536 characters give chunkCount 3, but the loop sends only 2.
-            int chunkCount = base64EncodedFileAsString.Length/chunkSize + 1;
+            // Base64 length divided by 32768, rounded up: the number of chunks the loop sends.
+            // Example: 65536 characters give chunkCount 2, 65537 give 3.
+            int chunkCount = (base64EncodedFileAsString.Length + chunkSize - 1)/chunkSize;
             // Integer division gives each chunk's share of the 90 points after the first 10.
             // Example: 7 chunks give 12 points each, so the bar reaches 94 before the final
             // setProgress(100). With more than 90 chunks the share is 0, and the bar stays at 10
@@ -680,7 +681,7 @@ namespace DocuSign.CalbeRo
             while (index < base64EncodedFileAsString.Length)
             {
                 // The cancel flag is checked between chunks, so a chunk already posted is not
-                // undone. The flag is cleared here so the next job starts uncancelled. Returning
+                // undone. The flag is cleared here, and by upload() as each job starts. Returning
                 // false stops the envelope console from opening.
                 if (m_uploadCancelled)
                 {

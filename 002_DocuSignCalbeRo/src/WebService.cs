@@ -211,9 +211,10 @@ namespace DocuSign.CalbeRo
 			}
 
 			FreeThreadedDOMDocumentClass responseDoc = new FreeThreadedDOMDocumentClass();
-			// loadXML is not checked here; callers read documentElement, which assumes the reply
-			// parsed into a document with a root.
-			responseDoc.loadXML(httpRequest.responseText);
+			// Callers read documentElement, so a reply that does not parse into a document with a
+			// root is reported here.
+			if (!responseDoc.loadXML(httpRequest.responseText))
+				throw new WebServiceException("Unknown error. Server response could not be parsed.");
 
 			return responseDoc;
 		}
