@@ -104,8 +104,7 @@ namespace DocuSign.CalbeRo.Common
                 string Res = "";
                 int Flags = 0;
                 // When the call returns false, the flags are not looked at and a fixed message is
-                // returned. When it succeeds with no matching bits, the result is an empty string
-                // plus ".".
+                // returned. When it succeeds with no matching bits, the result is an empty string.
                 if (InternetGetConnectedState(out Flags, 0))
                 {
                     if ((Flags & INTERNET_CONNECTION_CONFIGURED) == INTERNET_CONNECTION_CONFIGURED)
@@ -116,13 +115,12 @@ namespace DocuSign.CalbeRo.Common
                     {
                         Res += "The local system connects to the Internet via a LAN";
                     }
-                    // This else adds the full stop even when the LAN bit is not set, so a
-                    // modem-only result starts with ".".
+                    // The proxy clause and the full stop end the LAN sentence when there is one.
                     if ((Flags & INTERNET_CONNECTION_PROXY) == INTERNET_CONNECTION_PROXY)
                     {
-                        Res += ", and uses a proxy server. ";
+                        Res += (Flags & INTERNET_CONNECTION_LAN) == INTERNET_CONNECTION_LAN ? ", and uses a proxy server. " : "The local system uses a proxy server. ";
                     }
-                    else
+                    else if ((Flags & INTERNET_CONNECTION_LAN) == INTERNET_CONNECTION_LAN)
                     {
                         Res += ".";
                     }

@@ -210,7 +210,7 @@ namespace DocuSign.CalbeRo.Common
         /// </summary>
         private object loadSettingFromRegistry(string name)
         {
-            using (RegistryKey rk = Registry.CurrentUser.CreateSubKey("Software").CreateSubKey(AppName))
+            using (RegistryKey rk = Registry.CurrentUser.CreateSubKey(@"Software\" + AppName))
             {
                 return rk.GetValue(name);
             }
@@ -219,7 +219,7 @@ namespace DocuSign.CalbeRo.Common
 
         private void saveSettingToRegistry(String name, String value)
         {
-            using (RegistryKey rk = Registry.CurrentUser.CreateSubKey("Software").CreateSubKey(AppName))
+            using (RegistryKey rk = Registry.CurrentUser.CreateSubKey(@"Software\" + AppName))
             {
                 rk.SetValue(name, value);
             }
@@ -227,7 +227,7 @@ namespace DocuSign.CalbeRo.Common
 
         private void deleteValueFromRegistry(String name)
         {
-            using (RegistryKey rk = Registry.CurrentUser.CreateSubKey("Software").CreateSubKey(AppName))
+            using (RegistryKey rk = Registry.CurrentUser.CreateSubKey(@"Software\" + AppName))
             {
                 // The false argument makes deleting a value that is not there a no-op rather than
                 // an error.
