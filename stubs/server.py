@@ -102,8 +102,9 @@ def close_pdf_document(root):
     chunks = chunk_names(folder)
     if not chunks:
         raise ServiceError('NoChunks', 'Document %s has no chunk.' % document_id)
-    if read(os.path.join(folder, 'expected')) != str(len(chunks)):
-        raise ServiceError('MissingChunks', 'Document %s has %d of %s chunks.' % (document_id, len(chunks), read(os.path.join(folder, 'expected'))))
+    expected = read(os.path.join(folder, 'expected'))
+    if expected != str(len(chunks)):
+        raise ServiceError('MissingChunks', 'Document %s has %d of %s chunks.' % (document_id, len(chunks), expected))
     try:
         data = base64.b64decode(''.join(read(os.path.join(folder, n)) for n in chunks), validate=True)
     except ValueError:
