@@ -246,8 +246,8 @@ namespace DocuSign.CalbeRo
             }
             catch (Exception eX)
             {
-                bool bRI = ExceptionPolicy.HandleException(eX, "UI Policy");
-                if (bRI)
+                bool rethrow = ExceptionPolicy.HandleException(eX, "UI Policy");
+                if (rethrow)
                 {
                     throw;
                 }
@@ -263,8 +263,8 @@ namespace DocuSign.CalbeRo
             }
             catch (Exception eX)
             {
-                bool bRI = ExceptionPolicy.HandleException(eX, "UI Policy");
-                if (bRI)
+                bool rethrow = ExceptionPolicy.HandleException(eX, "UI Policy");
+                if (rethrow)
                 {
                     throw;
                 }
@@ -307,8 +307,8 @@ namespace DocuSign.CalbeRo
             }
             catch (Exception eX)
             {
-                bool bRI = ExceptionPolicy.HandleException(eX, "UI Policy");
-                if (bRI)
+                bool rethrow = ExceptionPolicy.HandleException(eX, "UI Policy");
+                if (rethrow)
                 {
                     throw;
                 }
@@ -402,12 +402,12 @@ namespace DocuSign.CalbeRo
             {
                 Logger.Write("Creating the event: " + Program.EventName, LogCategories.Default.ToString(), 2);
                 // shoudl work for Windows 2000: http://msdn.microsoft.com/msdnmag/issues/03/08/Win32SynchronizationYouAlwaysWantedToKnow/default.aspx
-                var e2 = new EventWaitHandle(false, EventResetMode.ManualReset, Program.EventName);
+                var shutdownEvent = new EventWaitHandle(false, EventResetMode.ManualReset, Program.EventName);
 
                 Logger.Write("Starting the wait on: " + Program.EventName, LogCategories.Default.ToString(), 2);
                 // This waits, with no timeout, until another process sets the named event. The
                 // manual-reset mode keeps the event signalled for any other waiter.
-                if (e2.WaitOne())
+                if (shutdownEvent.WaitOne())
                 {
                     Logger.Write("Got a signal to shutdown", LogCategories.Default.ToString(), 2);
                     // Closing must happen on the UI thread, so it is marshalled through Invoke.
@@ -416,8 +416,8 @@ namespace DocuSign.CalbeRo
             }
             catch (Exception eX)
             {
-                bool bRI = ExceptionPolicy.HandleException(eX, "UI Policy");
-                if (bRI)
+                bool rethrow = ExceptionPolicy.HandleException(eX, "UI Policy");
+                if (rethrow)
                 {
                     throw;
                 }

@@ -29,12 +29,12 @@ namespace DocuSign.CalbeRo
 			bool createdNewMutex = false;
 
 			//the mutex name cannot contain any backslashes
-			string appGuid = System.Reflection.Assembly.GetExecutingAssembly().GetName().Name;
+			string mutexName = System.Reflection.Assembly.GetExecutingAssembly().GetName().Name;
 			// If creating the mutex throws, createdNewMutex stays false, so no form is shown and
 			// Main still returns 0.
 			try
 			{
-				m_mutex = new Mutex(true, appGuid, out createdNewMutex);
+				m_mutex = new Mutex(true, mutexName, out createdNewMutex);
 			}
 			catch (Exception ex)
 			{
