@@ -431,12 +431,12 @@ namespace DocuSign.CalbeRo
             {
                 if (x != null)
                 {
-                    Logger.Write("Shown message box: " + msg.ToString() + "\r\n" + x.StackTrace, LogCategories.Default.ToString(),
+                    Logger.Write("Shown message box: " + msg + "\r\n" + x.StackTrace, LogCategories.Default.ToString(),
                                  3);
                 }
                 else
                 {
-                    Logger.Write("Shown message box: " + msg.ToString(), LogCategories.Default.ToString(), 3);
+                    Logger.Write("Shown message box: " + msg, LogCategories.Default.ToString(), 3);
                 }
             }
             catch

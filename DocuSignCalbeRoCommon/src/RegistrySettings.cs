@@ -389,9 +389,7 @@ namespace DocuSign.CalbeRo.Common
                 throw new FileNotFoundException("DSPro Spooler is not running.");
             }
             // If several spoolers run, the first one returned is used.
-            Process process1 = plist[0];
-            string pathToDspro = Path.Combine(Path.GetDirectoryName(process1.MainModule.FileName), DSPRO_EXECUTABLE_NAME);
-            return pathToDspro;
+            return Path.Combine(Path.GetDirectoryName(plist[0].MainModule.FileName), DSPRO_EXECUTABLE_NAME);
         }
 
         #endregion
