@@ -359,7 +359,7 @@ namespace DocuSign.CalbeRo
             if (!InternetConnectionState.IsNetConnectOnline)
             {
                 ShowSingleMessageBox(
-                    "Cannot connect to the DocuSign Server. You cannot send your pages until an internet connection is established.  Connect to the internet and reprint your document(s).",
+                    InternetConnectionState.INET_CONNECTION_FAILED_MSG,
                     new InternetConnectionStateException());
                 return;
             }
@@ -661,14 +661,14 @@ namespace DocuSign.CalbeRo
             base64EncodedFileAsString = base64EncodedFileAsString.Replace("\r\n", "");
 
             Console.WriteLine("base64EncodedFileAsString length: " + base64EncodedFileAsString.Length);
-            setProgress(10);
+            setProgress(startProgress);
 
             // Base64 length divided by 32768, rounded up: the number of chunks the loop sends.
             // Example: 65536 characters give chunkCount 2, 65537 give 3.
             int chunkCount = (base64EncodedFileAsString.Length + chunkSize - 1)/chunkSize;
             // Integer division gives each chunk's share of the 90 points after the first 10.
             // Example: 7 chunks give 12 points each, so the bar reaches 94 before the final
-            // setProgress(100). With more than 90 chunks the share is 0, and the bar stays at 10
+            // setProgress(maxProgress). With more than 90 chunks the share is 0, and the bar stays at 10
             // until the end.
             chunksProgress = (maxProgress - startProgress)/chunkCount;
 
@@ -737,7 +737,7 @@ namespace DocuSign.CalbeRo
             // The document is closed only after every chunk has been accepted.
             webService.ClosePDFDocument(printJobInfo.DocumentId);
             Logger.Write("Closed document.", LogCategories.Default.ToString(), 4);
-            setProgress(100);
+            setProgress(maxProgress);
             return true;
         }
         #endregion

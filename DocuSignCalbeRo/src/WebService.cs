@@ -170,7 +170,7 @@ namespace DocuSign.CalbeRo
 			// being found.
 			if (!"Ok".Equals(response.documentElement.getAttribute("Status")))
 			{
-				throw new WebServiceException("Document Not Found\r\n" + GetFriendlyErrorMessage(response));
+				throw new WebServiceException(InternetConnectionState.DOCUMENT_NOT_FOUND + "\r\n" + GetFriendlyErrorMessage(response));
 			}
 		}
 
@@ -193,7 +193,7 @@ namespace DocuSign.CalbeRo
 			// The offline check comes after the request document is built but before any network
 			// call, so no request is sent while offline.
 			if (!InternetConnectionState.IsNetConnectOnline)
-				throw new WebServiceException("Cannot connect to the DocuSign Server. You cannot send your pages until an internet connection is established.  Connect to the internet and reprint your document(s).");
+				throw new WebServiceException(InternetConnectionState.INET_CONNECTION_FAILED_MSG);
 
 			// The method name goes into the query string as r, so every call posts to the same
 			// WebServices.aspx page.
